@@ -1,0 +1,29 @@
+#!/usr/bin/env bash
+# Installs what this machine lacks, builds the library and its tests, and runs every test under
+# Mono, with windows on a private Xvfb display. Ends with the line "N passed, N failed".
+set -euo pipefail
+cd "$(dirname "$0")"
+
+need=()
+command -v mono >/dev/null || need+=(mono-complete)
+command -v xvfb-run >/dev/null || need+=(xvfb xauth)
+[ -e /usr/share/fonts/truetype/dejavu/DejaVuSans.ttf ] || need+=(fonts-dejavu-core)
+if [ ${#need[@]} -gt 0 ]; then
+  sudo=$([ "$(id -u)" = 0 ] || echo sudo)
+  $sudo apt-get update
+  DEBIAN_FRONTEND=noninteractive $sudo apt-get install -y "${need[@]}"
+fi
+
+# Mono's own event log, kept in files of this run.
+work=$(mktemp -d)
+export MONO_EVENTLOG_TYPE=local:$work/eventlog
+
+set +e
+xvfb-run -a -s "-screen 0 1024x768x24" dotnet test tests/TaldaZo.Tests 2>&1 | tee "$work/test.log"
+status=${PIPESTATUS[0]}
+set -e
+summary=$(grep -E "(Passed|Failed)! +- " "$work/test.log" | tail -n 1)
+passed=$(sed -nE 's/.*Passed: *([0-9]+).*/\1/p' <<<"$summary")
+failed=$(sed -nE 's/.*Failed: *([0-9]+),.*/\1/p' <<<"$summary")
+echo "${passed:-0} passed, ${failed:-0} failed"
+[ "$status" = 0 ] || { [ -n "$summary" ] || echo "the build or the test run failed before any test ran"; exit "$status"; }

@@ -1,0 +1,51 @@
+using System;
+using System.Collections;
+using System.IO;
+using System.Reflection;
+using Xunit;
+
+namespace TaldaZo.Tests
+{
+    public class PluginTests
+    {
+        private static string PluginFolder()
+        {
+            string folder = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "plugins");
+            // A native library and a file that is no program at all lie beside the plug-in.
+            File.Copy("/bin/true", Path.Combine(folder, "native.dll"), true);
+            File.WriteAllText(Path.Combine(folder, "notes.DLL"), "not a program");
+            return folder;
+        }
+
+        [Fact]
+        public void PluginsLoadFromAFolderAndAreFoundEveryWay()
+        {
+            var manager = new PluginManager();
+            manager.LoadPlugins(PluginFolder());
+
+            object plugin = Assert.Single(manager.PluginList);
+            Assert.Equal("TestPlugin.CountingPlugin", plugin.GetType().FullName);
+            Assert.Same(plugin, Assert.Single(manager.InterfaceList("IPlugInInitializeInterface")));
+            Assert.Empty(manager.InterfaceList("IPlugInMenuInterface"));
+            Assert.Same(plugin, Assert.Single(manager.AttributeList("NorleriaPlugin")));
+            Assert.Same(plugin, PluginManager.FindByObjectName("TestPlugin.CountingPlugin"));
+            Assert.Same(plugin, Assert.Single(manager.FindByObjectClassName("CountingPlugin")));
+            Assert.Same(plugin, Assert.Single(manager.FindByObjectClassName("TestPlugin.CountingPlugin")));
+            Assert.Empty(manager.FindByObjectClassName("Other.CountingPlugin"));
+            Assert.Equal(plugin.GetType(), manager.GetPluginTypeByClassName("CountingPlugin"));
+            object created = manager.CreatePluginObjectByClassName("CountingPlugin");
+            Assert.NotSame(plugin, created);
+            Assert.IsType(plugin.GetType(), created);
+            Assert.Null(manager.CreatePluginObjectByClassName("Missing"));
+            Assert.Same(plugin, manager.GetDictionaryOfInterface("IPlugInInitializeInterface")["CountingPlugin"]);
+
+            var calls = (IList)plugin.GetType().GetField("Calls", BindingFlags.Public | BindingFlags.Static).GetValue(null);
+            calls.Clear();
+            manager.InitializeBeforeSystemRunning("ctx");
+            manager.InitializeAfterSystemRunning("ctx");
+            manager.ShutDownWhileSystemRunning("ctx");
+            manager.ShutDownAfterSystemStopped("ctx");
+            Assert.Equal(new[] { "BeforeRunning ctx", "AfterRunning ctx", "WhileRunning ctx", "AfterStopped ctx" }, calls);
+        }
+    }
+}

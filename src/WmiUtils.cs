@@ -114,9 +114,12 @@ namespace TaldaZo
             return true;
         }
 
+        /// <summary>
+        /// True on a touch panel, the embedded machine that has no physical keyboard.
+        /// </summary>
         public static bool Is_Embedded_OS()
         {
-            return IsKeyboardDevicePresent();
+            return !IsKeyboardDevicePresent();
         }
     }
 }

@@ -7,12 +7,19 @@ cd "$(dirname "$0")"
 need=()
 command -v mono >/dev/null || need+=(mono-complete)
 command -v xvfb-run >/dev/null || need+=(xvfb xauth)
+command -v gcc >/dev/null || need+=(gcc)
+[ -e /usr/include/X11/Xlib.h ] || need+=(libx11-dev)
 [ -e /usr/share/fonts/truetype/dejavu/DejaVuSans.ttf ] || need+=(fonts-dejavu-core)
 if [ ${#need[@]} -gt 0 ]; then
   sudo=$([ "$(id -u)" = 0 ] || echo sudo)
   $sudo apt-get update
   DEBIAN_FRONTEND=noninteractive $sudo apt-get install -y "${need[@]}"
 fi
+
+# The stand-ins for the Windows APIs that Mono lacks (README.md names them).
+stubs/build.sh
+export LD_LIBRARY_PATH=$PWD/stubs/bin${LD_LIBRARY_PATH:+:$LD_LIBRARY_PATH}
+export PATH=$PWD/stubs/bin:$PATH
 
 # Mono's own event log, kept in files of this run.
 work=$(mktemp -d)

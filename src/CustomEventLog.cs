@@ -37,7 +37,7 @@ namespace TaldaZo
         {
             get
             {
-                return from log in EventLog.GetEventLogs(MACHINE) select log.Source;
+                return from log in EventLog.GetEventLogs(MACHINE) select log.Log;
             }
         }
 
@@ -70,7 +70,7 @@ namespace TaldaZo
                 if (!EventLog.SourceExists(source)) EventLog.CreateEventSource(source, logName);
                 var log = new EventLog(logName, MACHINE, source);
                 log.MaximumKilobytes = maximumKilobytes;
-                log.ModifyOverflowPolicy(OverflowAction.OverwriteAsNeeded, retentionDays);
+                log.ModifyOverflowPolicy(action, retentionDays);
                 Logs[logName] = log;
             }
             catch (Exception ex)

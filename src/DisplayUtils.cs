@@ -112,10 +112,10 @@ namespace TaldaZo
             if (left - 1e-10 < right && left + 1e-10 > right)
             {
                 // e.g. left = -3.2, right = -3.2, this would not allow set the graphics, so let's increase 1% the range
-                left -= left / 100;
+                left -= Math.Abs(left) / 100;
                 // With left = right = 5, this gives left = 4.95 and right = 5.05; with left =
-                // right = -3.2, it gives -3.168 and -3.232, which leaves left above right.
-                right += right / 100;  // e.g. left = -3.232, right = 3.232
+                // right = -3.2, it gives -3.232 and -3.168, so left stays below right.
+                right += Math.Abs(right) / 100;  // e.g. left = -3.232, right = -3.168
             }
             // Still too narrow after scaling, as with left = right = 0; fall back to a fixed unit
             // range centred on zero.

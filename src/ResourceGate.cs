@@ -104,7 +104,8 @@ namespace TaldaZo
 				}
                 if (bMutexAbandoned) bGotMutex = true;
             }
-			while (!bGotMutex);
+			// Only an infinite wait tries again; a timed wait returns false once its timeout has passed.
+			while (!bGotMutex && millisecondsTimeout == Timeout.Infinite);
 			return bGotMutex;
 		}
    

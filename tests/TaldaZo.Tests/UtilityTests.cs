@@ -122,6 +122,11 @@ namespace TaldaZo.Tests
             Assert.Equal(-0.5, left);
             Assert.Equal(0.5, right);
 
+            left = -3.2; right = -3.2;
+            DisplayUtils.SetMinimalWidth(ref left, ref right);
+            Assert.Equal(-3.232, left, 10);
+            Assert.Equal(-3.168, right, 10);
+
             left = 1; right = 2;
             DisplayUtils.SetMinimalWidth(ref left, ref right);
             Assert.Equal(1, left);
@@ -177,6 +182,16 @@ namespace TaldaZo.Tests
             Assert.Contains(entries, e => e.Message == message && e.EntryType == EventLogEntryType.Warning);
             Assert.Contains(entries, e => e.EntryType == EventLogEntryType.Error
                 && e.Message.Contains("<Name>System.InvalidOperationException</Name>") && e.Message.Contains("went wrong " + message));
+            Assert.Contains(EventLog.LogNameFromSourceName(logName, "."), CustomEventLog.LogNames);
+        }
+
+        [Fact]
+        public void CreateLogRefusesWhoIsNoAdministrator()
+        {
+            // Mono cannot list the caller's groups, so the administrator check never passes here.
+            Assert.Throws<CustomEventLog.LogCreationFailedException>(() =>
+                CustomEventLog.CreateLog("TaldaZoCreated", "TaldaZoCreatedSource", 1024, OverflowAction.OverwriteOlder, 7));
+            Assert.False(EventLog.SourceExists("TaldaZoCreatedSource"));
         }
 
         [Fact]
@@ -189,6 +204,42 @@ namespace TaldaZo.Tests
                 Assert.True(gate.ReleaseResource());
                 Assert.True(gate.GetResource(100));
                 gate.ReleaseResource();
+            }
+        }
+
+        [Fact]
+        public void TimedGateGivesUpWhileTheResourceIsHeldElsewhere()
+        {
+            string name = "TaldaZoGate" + Guid.NewGuid();
+            var held = new ManualResetEvent(false);
+            var release = new ManualResetEvent(false);
+            var holder = new Thread(() =>
+            {
+                using (var first = new ResourceGate(name, false))
+                {
+                    first.GetResource();
+                    held.Set();
+                    release.WaitOne();
+                    first.ReleaseResource();
+                }
+            });
+            holder.Start();
+            Assert.True(held.WaitOne(5000));
+
+            using (var second = new ResourceGate(name, true))
+            {
+                bool got = true;
+                var waiter = new Thread(() => got = second.GetResource(200)) { IsBackground = true };
+                var watch = Stopwatch.StartNew();
+                waiter.Start();
+                Assert.True(waiter.Join(5000), "GetResource(200) did not return");
+                Assert.False(got);
+                Assert.InRange(watch.ElapsedMilliseconds, 150, 5000);
+
+                release.Set();
+                holder.Join();
+                Assert.True(second.GetResource(200));
+                second.ReleaseResource();
             }
         }
     }

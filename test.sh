@@ -21,6 +21,10 @@ stubs/build.sh
 export LD_LIBRARY_PATH=$PWD/stubs/bin${LD_LIBRARY_PATH:+:$LD_LIBRARY_PATH}
 export PATH=$PWD/stubs/bin:$PATH
 
+# Windows always has the local application data folder, where Logging keeps its trace file; a
+# new Linux account may not.
+mkdir -p "${XDG_DATA_HOME:-$HOME/.local/share}"
+
 # Mono's own event log, kept in files of this run.
 work=$(mktemp -d)
 export MONO_EVENTLOG_TYPE=local:$work/eventlog

@@ -2,6 +2,8 @@ using System;
 using System.Collections;
 using System.IO;
 using System.Reflection;
+using System.Text;
+using NorleriaDefines;
 using Xunit;
 
 namespace TaldaZo.Tests
@@ -46,6 +48,28 @@ namespace TaldaZo.Tests
             manager.ShutDownWhileSystemRunning("ctx");
             manager.ShutDownAfterSystemStopped("ctx");
             Assert.Equal(new[] { "BeforeRunning ctx", "AfterRunning ctx", "WhileRunning ctx", "AfterStopped ctx" }, calls);
+        }
+
+        private class LazyProxy : INorleriaPluginProxy
+        {
+            public int Created;
+            public string PluginFullName { get { return "Reports.Printer"; } }
+            public object CreateObject() { Created++; return new StringBuilder("made"); }
+        }
+
+        [Fact]
+        public void ProxyStandsInUntilItsPluginIsFirstAskedFor()
+        {
+            var proxy = new LazyProxy();
+            var plugins = new Plugins();
+            plugins.Add(proxy);
+
+            object first = plugins.TryGetValue("Printer");
+            Assert.IsType<StringBuilder>(first);
+            Assert.Same(first, plugins.TryGetValue("Printer"));
+            Assert.Equal(1, proxy.Created);
+            Assert.Null(plugins.TryGetValue("Missing"));
+            Assert.Null(new Plugins().TryGetValue("Printer"));
         }
     }
 }

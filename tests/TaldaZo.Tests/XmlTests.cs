@@ -100,6 +100,7 @@ namespace TaldaZo.Tests
             [Param] public DateTime When;
             [Param] public int[] Values;
             [Param] public List<string> Tags;
+            [Param] public ListWithEvents<int> Steps;
             [Param] public Part Main;
             [Param] public Dictionary<string, int> Limits;
             [PersistOnly] public bool Enabled { get; set; }
@@ -113,7 +114,7 @@ namespace TaldaZo.Tests
             {
                 Count = 3, Ratio = 0.25, Name = "probe", Tint = Color.Red, Day = DayOfWeek.Friday,
                 When = new DateTime(2026, 1, 2, 3, 4, 5, DateTimeKind.Utc), Values = new[] { 4, 5 },
-                Tags = new List<string> { "a", "b" }, Main = new Part { Label = "inner" },
+                Tags = new List<string> { "a", "b" }, Steps = new ListWithEvents<int> { 6, 7 }, Main = new Part { Label = "inner" },
                 Limits = new Dictionary<string, int> { { "max", 9 } }, Enabled = true, NotPersisted = 42
             };
             var doc = new XmlDocument();
@@ -132,6 +133,7 @@ namespace TaldaZo.Tests
             Assert.Equal(source.When, loaded.When.ToUniversalTime());
             Assert.Equal(new[] { 4, 5 }, loaded.Values);
             Assert.Equal(new[] { "a", "b" }, loaded.Tags);
+            Assert.Equal(new[] { 6, 7 }, loaded.Steps);
             Assert.Equal("inner", loaded.Main.Label);
             Assert.Equal(9, loaded.Limits["max"]);
             Assert.True(loaded.Enabled);

@@ -6,7 +6,7 @@ namespace TaldaZo
     /// <summary>
     /// Tells a .NET assembly from a native library or a file that is no program at all.
     /// </summary>
-    public static class IsDotNetDLL
+    internal static class IsDotNetDLL
     {
         public static bool IsDotNetDll(string FileName)
         {

@@ -1,6 +1,7 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using System.Reflection;
 using System.Runtime.InteropServices;
 using System.Text;
@@ -203,7 +204,7 @@ namespace TaldaZo.Tests
             var documents = Directory.GetFiles(printer);
             Assert.Equal(2, documents.Length);
             Assert.Contains(documents, d => File.ReadAllText(d, Encoding.ASCII) == "^XA^FDHello^FS^XZ\r\n");
-            Assert.Contains(documents, d => System.Linq.Enumerable.SequenceEqual(File.ReadAllBytes(d), bytes));
+            Assert.Contains(documents, d => File.ReadAllBytes(d).SequenceEqual(bytes));
         }
 
         [Fact]

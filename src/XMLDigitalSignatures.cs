@@ -132,7 +132,8 @@ namespace TaldaZo
             DateTime GMTTime = CurrDateTime.ToUniversalTime();
             TimeSpan currDelta = CurrDateTime.Subtract(GMTTime);
 
-            return string.Format("(GMT{0}:{1})", currDelta.Hours.ToString("00"), currDelta.Minutes.ToString("00"));
+            return string.Format("(GMT{0}{1}:{2})", currDelta < TimeSpan.Zero ? "-" : "+",
+                Math.Abs(currDelta.Hours).ToString("00"), Math.Abs(currDelta.Minutes).ToString("00"));
         }
 
         private static XmlNode GetNodeAtSpecifiedIndex(XmlDocument xDoc, int NodeIdx, string XMLTagName)
@@ -180,9 +181,22 @@ namespace TaldaZo
                 outDoc = xDoc;
                 if (foundNode.Name == "html")
                 {
-                    xmlXSLCommentElement = outDoc.CreateElement("xsl:comment");
-                    xmlXSLCommentElement.InnerText = string.Empty;
-                    foundNode.AppendChild(xmlXSLCommentElement);
+                    // A document signed before keeps its signature in the comment node that
+                    // VerifyXMLDocRow reads (saved without its prefix), so that node is signed anew.
+                    foreach (XmlNode childNode in foundNode.ChildNodes)
+                    {
+                        if (String.Compare("comment", childNode.Name, false) == 0)
+                        {
+                            xmlXSLCommentElement = (XmlElement)childNode;
+                            break;
+                        }
+                    }
+                    if (xmlXSLCommentElement == null)
+                    {
+                        xmlXSLCommentElement = outDoc.CreateElement("xsl:comment");
+                        xmlXSLCommentElement.InnerText = string.Empty;
+                        foundNode.AppendChild(xmlXSLCommentElement);
+                    }
                     rowNode = xmlXSLCommentElement;
                 }
                 else
@@ -190,7 +204,7 @@ namespace TaldaZo
                     rowNode = foundNode;
                 }
 
-                XmlNodeList nodeList = foundNode.ChildNodes;
+                XmlNodeList nodeList = rowNode.ChildNodes;
                 foreach (XmlNode node in nodeList)
                 {
                     if (String.Compare(DEF_XMLTAGSIGNATURE, node.Name, false) == 0)
@@ -203,7 +217,7 @@ namespace TaldaZo
                 {
                     if (String.Compare("Reason", node.Name, false) == 0)
                     {
-                        foundNode.RemoveChild(node);
+                        rowNode.RemoveChild(node);
                     }
                 }
 
@@ -211,7 +225,7 @@ namespace TaldaZo
                 {
                     if (String.Compare("Date", node.Name, false) == 0)
                     {
-                        foundNode.RemoveChild(node);
+                        rowNode.RemoveChild(node);
                     }
                 }
 
@@ -219,7 +233,7 @@ namespace TaldaZo
                 {
                     if (String.Compare("SignedBy", node.Name, false) == 0)
                     {
-                        foundNode.RemoveChild(node);
+                        rowNode.RemoveChild(node);
                     }
                 }
             }
@@ -391,9 +405,8 @@ namespace TaldaZo
             SignedXml signedXml = new SignedXml(outDoc);
             signedXml.LoadXml((XmlElement)foundSig);
             RSACryptoServiceProvider rsaCryptoServiceProvider = new RSACryptoServiceProvider(new CspParameters { KeyContainerName = @"Brimerel{2081B833-592E-4d90-AE53-C2FD0FAE77C3}" });
+            // Only this key counts: a key that the signature carries in its KeyInfo could be anyone's.
             fSigVerified = signedXml.CheckSignature(rsaCryptoServiceProvider);
-            if (fSigVerified == false)
-                fSigVerified = signedXml.CheckSignature();
 
             if (fSigVerified)
             {

@@ -2,6 +2,7 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.Drawing;
+using System.Drawing.Imaging;
 using System.IO;
 using System.Reflection;
 using NorleriaDefines;
@@ -47,8 +48,9 @@ namespace TaldaZo
         {
           MemoryStream MemStm = new MemoryStream();
           // Saving in RawFormat and reloading from the rewound stream gives an image that shares
-          // no state with the source.
-          img.Save(MemStm, img.RawFormat);
+          // no state with the source; an image made in memory has no encoder of its own and goes
+          // through PNG.
+          img.Save(MemStm, img.RawFormat.Equals(ImageFormat.MemoryBmp) ? ImageFormat.Png : img.RawFormat);
           MemStm.Position = 0;
 
           dstObject = Image.FromStream(MemStm);
@@ -178,7 +180,16 @@ namespace TaldaZo
                 }
                 if (tmpObj != null)
                 {
-                  dstArray.SetValue(tmpObj, idx);
+                  // foreach walks a two dimensional array row by row, so idx maps back to its row
+                  // and column.
+                  if (dstArray.Rank == 2)
+                  {
+                    dstArray.SetValue(tmpObj, idx / dstArray.GetLength(1), idx % dstArray.GetLength(1));
+                  }
+                  else
+                  {
+                    dstArray.SetValue(tmpObj, idx);
+                  }
                 }
                 idx++;
               }
@@ -215,13 +226,15 @@ namespace TaldaZo
                 continue;
               }
 
+              // A null element stays null in its place, as in the array copy above.
               foreach (object simObj in srcList)
               {
-                object tmpObj = NewCopiedSimpleObject(simObj);
-                if (tmpObj != null)
+                object tmpObj = null;
+                if (simObj != null)
                 {
-                  dstList.Add(tmpObj);
+                  tmpObj = NewCopiedSimpleObject(simObj);
                 }
+                dstList.Add(tmpObj);
               }
 
               for (int i = 0; i < dstFieldsCount; ++i)
@@ -282,6 +295,12 @@ namespace TaldaZo
                 }
                 else if (eleObj is Delegate)
                 {
+                }
+                else if (eleObj is string || eleObj is Image)
+                {
+                  // Neither has a parameterless constructor, as an object or Bitmap field may
+                  // hold them; they are duplicated as array elements are.
+                  dstFields[i].SetValue(dstObject, NewCopiedSimpleObject(eleObj));
                 }
                 else
                 {

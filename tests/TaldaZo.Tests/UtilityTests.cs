@@ -64,6 +64,9 @@ namespace TaldaZo.Tests
             public List<Node> Children;
             public Node Next;
             public Shared Common;
+            public Node[,] Cells;
+            public object Any;
+            public Bitmap Picture;
         }
 
         private class Shared : IDoNotDeepCopy
@@ -76,9 +79,11 @@ namespace TaldaZo.Tests
             var source = new Node
             {
                 Number = 7, Text = "top", Numbers = new[] { 1, 2 }, Grid = new[,] { { "a", "b" }, { "c", "d" } },
-                Children = new List<Node> { new Node { Text = "child" } },
-                Next = new Node { Number = 8 }, Common = new Shared()
+                Children = new List<Node> { new Node { Text = "child" }, null },
+                Next = new Node { Number = 8 }, Common = new Shared(),
+                Cells = new Node[2, 3], Any = "any", Picture = new Bitmap(3, 2)
             };
+            source.Cells[1, 2] = new Node { Number = 12 };
             var copy = new Node();
 
             DeepCopyUtil.DeepCopyObject(source, copy);
@@ -90,6 +95,12 @@ namespace TaldaZo.Tests
             Assert.Equal("d", copy.Grid[1, 1]);
             Assert.NotSame(source.Children[0], copy.Children[0]);
             Assert.Equal("child", copy.Children[0].Text);
+            Assert.Null(copy.Children[1]);
+            Assert.Equal(12, copy.Cells[1, 2].Number);
+            Assert.Null(copy.Cells[0, 2]);
+            Assert.Equal("any", copy.Any);
+            Assert.NotSame(source.Picture, copy.Picture);
+            Assert.Equal(new Size(3, 2), copy.Picture.Size);
             Assert.NotSame(source.Next, copy.Next);
             Assert.Equal(8, copy.Next.Number);
             Assert.Same(source.Common, copy.Common);

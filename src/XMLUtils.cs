@@ -1,6 +1,7 @@
 using System;
 using System.Collections;
 using System.Drawing;
+using System.Drawing.Imaging;
 using System.IO;
 using System.Globalization;
 using System.Reflection;
@@ -183,8 +184,15 @@ namespace TaldaZo
                 }
                 if (assemblystring != null && assemblystring.Length > 0)
                 {
-                    Assembly typeAssembly = Assembly.Load(assemblystring); //load the assembly separately
-			        subVarType = typeAssembly.GetType(typeNameString, false);
+                    try
+                    {
+                        Assembly typeAssembly = Assembly.Load(assemblystring); //load the assembly separately
+                        subVarType = typeAssembly.GetType(typeNameString, false);
+                    }
+                    catch (FileNotFoundException)
+                    {
+                        // the namespace names no assembly: the old file format and alias below remain
+                    }
                 }
             }
             if (subVarType == null && lastDotPos > 0)
@@ -381,7 +389,7 @@ namespace TaldaZo
                         throw new ApplicationException(errString + varType.ToString() + "!");
                     }
 
-                    subVar = Activator.CreateInstance(varType);
+                    subVar = varType == null ? null : Activator.CreateInstance(varType);
                     if (subVar == null)
                     {
                         // generic param
@@ -426,9 +434,11 @@ namespace TaldaZo
             string strType = XMLUtils.GetNodeAttributeText(child, "TYPE");
             if (strType.IndexOf("[") < 0 || child.ChildNodes.Count == 0 || strType.IndexOf("]") < 0) return arr;
             Type elementType = arrayType.GetElementType();
-            if (!XMLUtils.CompareIgnoreNS(elementType.ToString(), "ParamObject"))
+            // The first item that was not null carries the TYPE; with none, the array's own type tells.
+            XmlNode typedNode = child.SelectSingleNode("*[@TYPE]");
+            if (!XMLUtils.CompareIgnoreNS(elementType.ToString(), "ParamObject") && typedNode != null)
             {
-                elementType = XMLUtils.GetTypeFromNode(child.ChildNodes[0]);
+                elementType = XMLUtils.GetTypeFromNode(typedNode);
             }
             if (elementType == null)
             {
@@ -445,7 +455,7 @@ namespace TaldaZo
                 int indx = 0;
                 foreach (XmlNode grandchild in child.ChildNodes)
                 {
-                    object arrObj = LoadVariable(elementType, grandchild);
+                    object arrObj = grandchild.Name == "NULL" ? null : LoadVariable(elementType, grandchild);
                     arr.SetValue(arrObj, indx++);
                 }
             }
@@ -459,7 +469,7 @@ namespace TaldaZo
                 int rowIndx = 0, colsIndx = 0;
                 foreach (XmlNode grandchild in child.ChildNodes)
                 {
-                    object arrObj = LoadVariable(elementType, grandchild);
+                    object arrObj = grandchild.Name == "NULL" ? null : LoadVariable(elementType, grandchild);
                     arr.SetValue(arrObj, rowIndx, colsIndx++);
                     if (colsIndx >= cols)
                     {
@@ -649,7 +659,8 @@ namespace TaldaZo
                             {
                                 variableType = propinfo.PropertyType;
                             }
-                            if (typeNameString == propinfo.PropertyType.ToString())
+                            // The stored type is the value's own, which may derive from the declared one.
+                            if (propinfo.PropertyType.IsAssignableFrom(variableType))
                             {
                                 if (propinfo.PropertyType.IsClass == true)
                                 {	// check for generic List or ListWithEvents
@@ -783,7 +794,7 @@ namespace TaldaZo
             string Asyname = childType.Assembly.FullName;
             Asyname = Asyname.Substring(0, Asyname.IndexOf(','));
             int lastIndex = typeString.LastIndexOf('.');
-            string refTypeString = typeString.Substring(0, lastIndex);
+            string refTypeString = lastIndex < 0 ? string.Empty : typeString.Substring(0, lastIndex);
 
             if (Asyname != refTypeString) //only add the attribute if it is necessary- not from the already referenced assembly
             {
@@ -854,7 +865,12 @@ namespace TaldaZo
         }
         public static void SaveEachArrayItem(XmlDocument xmlDoc, object child, XmlElement arg, bool IsList, bool IsFirst)
         {
-            if (child == null) return;
+            if (child == null)
+            {
+                // an array keeps the place of a null item, so the items after it load at their own index
+                if (!IsList) arg.AppendChild(xmlDoc.CreateElement("NULL"));
+                return;
+            }
             Type childtype = child.GetType();
             string childTypeString = childtype.ToString();
             var childasImage = child as Image;
@@ -876,7 +892,7 @@ namespace TaldaZo
                 XmlElement grandchild = xmlDoc.CreateElement("VAR");
                 grandchild.SetAttribute("TYPE", "System.Drawing.Image");
                 MemoryStream stream = new MemoryStream();
-                childasImage.Save(stream, childasImage.RawFormat);
+                childasImage.Save(stream, childasImage.RawFormat.Equals(ImageFormat.MemoryBmp) ? ImageFormat.Png : childasImage.RawFormat);
                 grandchild.InnerText = System.Convert.ToBase64String(stream.ToArray(), System.Base64FormattingOptions.InsertLineBreaks);
                 arg.AppendChild(grandchild);
             }
@@ -918,7 +934,7 @@ namespace TaldaZo
                 grandchild.SetAttribute("KEY", key);
                 grandchild.SetAttribute("TYPE", "System.Drawing.Image");
                 MemoryStream stream = new MemoryStream();
-                childasImage.Save(stream, childasImage.RawFormat);
+                childasImage.Save(stream, childasImage.RawFormat.Equals(ImageFormat.MemoryBmp) ? ImageFormat.Png : childasImage.RawFormat);
                 grandchild.InnerText = System.Convert.ToBase64String(stream.ToArray(), System.Base64FormattingOptions.InsertLineBreaks);
                 arg.AppendChild(grandchild);
             }
@@ -1056,7 +1072,7 @@ namespace TaldaZo
 						        {
 						            MemoryStream stream = new MemoryStream();
 						            var.SetAttribute("TYPE", "System.Drawing.Image");
-						            childAsImage.Save(stream, childAsImage.RawFormat);
+						            childAsImage.Save(stream, childAsImage.RawFormat.Equals(ImageFormat.MemoryBmp) ? ImageFormat.Png : childAsImage.RawFormat);
 						            var.InnerText = System.Convert.ToBase64String(stream.ToArray(), System.Base64FormattingOptions.InsertLineBreaks);
 						            objRes.AppendChild(var);
 						        }
@@ -1233,7 +1249,7 @@ namespace TaldaZo
 						            {
 						                MemoryStream stream = new MemoryStream();
 						                var.SetAttribute("TYPE", "System.Drawing.Image");
-						                valueAsImage.Save(stream, valueAsImage.RawFormat);
+						                valueAsImage.Save(stream, valueAsImage.RawFormat.Equals(ImageFormat.MemoryBmp) ? ImageFormat.Png : valueAsImage.RawFormat);
 						                var.InnerText = System.Convert.ToBase64String(stream.ToArray(), System.Base64FormattingOptions.InsertLineBreaks);
 						                objRes.AppendChild(var);
 						            }

@@ -3,6 +3,7 @@ using System.Collections;
 using System.IO;
 using System.Reflection;
 using System.Text;
+using System.Xml;
 using NorleriaDefines;
 using Xunit;
 
@@ -40,6 +41,11 @@ namespace TaldaZo.Tests
             Assert.IsType(plugin.GetType(), created);
             Assert.Null(manager.CreatePluginObjectByClassName("Missing"));
             Assert.Same(plugin, manager.GetDictionaryOfInterface("IPlugInInitializeInterface")["CountingPlugin"]);
+
+            // A file of the old format names the class under a namespace that is no assembly.
+            var doc = new XmlDocument();
+            doc.LoadXml("<PARAM TYPE=\"OldFormat.CountingPlugin\" />");
+            Assert.Equal(plugin.GetType(), XMLUtils.GetTypeFromNode(doc.DocumentElement));
 
             var calls = (IList)plugin.GetType().GetField("Calls", BindingFlags.Public | BindingFlags.Static).GetValue(null);
             calls.Clear();

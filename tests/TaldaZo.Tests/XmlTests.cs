@@ -6,6 +6,12 @@ using System.Xml;
 using NorleriaDefines;
 using Xunit;
 
+/// <summary>A parameter class declared outside any namespace.</summary>
+public class Unscoped : ParamObject
+{
+    [Param] public int Size;
+}
+
 namespace TaldaZo.Tests
 {
     public class XmlTests
@@ -38,7 +44,7 @@ namespace TaldaZo.Tests
 
             Assert.Equal(DSigRtnCodes.InvalidSignature, XMLDigitalSignatures.VerifyXMLRow(path, 0, XMLDigitalSignatures.DEF_XMLTAGNAME, false, out text));
             Assert.Equal("No digital signature was found.", text.Trim());
-            Assert.Matches(@"^\(GMT-?\d\d:-?\d\d\)$", XMLDigitalSignatures.GetGTMStr(date));
+            Assert.Matches(@"^\(GMT[+-]\d\d:\d\d\)$", XMLDigitalSignatures.GetGTMStr(date));
         }
 
         [Fact]
@@ -52,6 +58,21 @@ namespace TaldaZo.Tests
             Assert.Equal(DSigRtnCodes.FileChangedSinceLastSignature, XMLDigitalSignatures.VerifyXMLRow(path, 0, XMLDigitalSignatures.DEF_XMLTAGNAME, false, out text));
             Assert.Contains("The data has changed since it was signed.", text);
             Assert.Equal(DSigRtnCodes.FileChangedSinceLastSignature, XMLDigitalSignatures.VerifyXMLRow(path, -1, XMLDigitalSignatures.DEF_XMLTAGNAME, false, out text));
+        }
+
+        [Fact]
+        public void HtmlDocumentSignedAgainKeepsOneValidSignature()
+        {
+            string path = Path.Combine(Path.GetTempPath(), "taldazo-page-" + Guid.NewGuid() + ".xml");
+            File.WriteAllText(path, "<html xmlns:xsl=\"http://www.w3.org/1999/XSL/Transform\"><body><p>1.5</p></body></html>");
+            string text;
+            foreach (string user in new[] { "Ann", "Bob" })
+                Assert.Equal(DSigRtnCodes.Success, XMLDigitalSignatures.SignXMLRow(path, -1, XMLDigitalSignatures.DEF_XMLTAGNAME,
+                    user, DateTime.Now, XMLDigitalSignatures.REASON_TAMPER_PROOF));
+
+            Assert.Equal(DSigRtnCodes.Success, XMLDigitalSignatures.VerifyXMLRow(path, -1, XMLDigitalSignatures.DEF_XMLTAGNAME, false, out text));
+            Assert.Contains("Signed by: Bob", text);
+            Assert.DoesNotContain("Ann", File.ReadAllText(path));
         }
 
         [Fact]
@@ -103,7 +124,10 @@ namespace TaldaZo.Tests
             [Param] public ListWithEvents<int> Steps;
             [Param] public Part Main;
             [Param] public Dictionary<string, int> Limits;
+            [Param] public string[] Words;
+            [Param] public Unscoped Box;
             [PersistOnly] public bool Enabled { get; set; }
+            [PersistOnly] public ParamObject Extra { get; set; }
             public int NotPersisted;
         }
 
@@ -115,7 +139,8 @@ namespace TaldaZo.Tests
                 Count = 3, Ratio = 0.25, Name = "probe", Tint = Color.Red, Day = DayOfWeek.Friday,
                 When = new DateTime(2026, 1, 2, 3, 4, 5, DateTimeKind.Utc), Values = new[] { 4, 5 },
                 Tags = new List<string> { "a", "b" }, Steps = new ListWithEvents<int> { 6, 7 }, Main = new Part { Label = "inner" },
-                Limits = new Dictionary<string, int> { { "max", 9 } }, Enabled = true, NotPersisted = 42
+                Limits = new Dictionary<string, int> { { "max", 9 } }, Words = new[] { null, "b", null, "d" }, Box = new Unscoped { Size = 4 },
+                Enabled = true, Extra = new Part { Label = "derived" }, NotPersisted = 42
             };
             var doc = new XmlDocument();
             XmlElement saved = XMLUtils.SaveObject(doc, source, "PARAM");
@@ -136,7 +161,10 @@ namespace TaldaZo.Tests
             Assert.Equal(new[] { 6, 7 }, loaded.Steps);
             Assert.Equal("inner", loaded.Main.Label);
             Assert.Equal(9, loaded.Limits["max"]);
+            Assert.Equal(new[] { null, "b", null, "d" }, loaded.Words);
+            Assert.Equal(4, loaded.Box.Size);
             Assert.True(loaded.Enabled);
+            Assert.Equal("derived", Assert.IsType<Part>(loaded.Extra).Label);
             Assert.Equal(0, loaded.NotPersisted);
         }
 

@@ -9,8 +9,8 @@ namespace TaldaZo
     {
         /// <summary>
         /// Set while DisplayOnScreenKeyboard runs so a nested call made during it returns at once
-        /// instead of restarting the keyboard; these flags are not thread-safe and are not reset if
-        /// a call throws.
+        /// instead of restarting the keyboard; these flags are not thread-safe, and the close flag
+        /// is not reset if its call throws.
         /// </summary>
         private static bool bWithinDisplayOSK = false;
         private static bool bWithinCloseOSK = false;
@@ -22,7 +22,8 @@ namespace TaldaZo
         private const int INVALID_HANDLE_VALUE = -1;
         /// <summary>
         /// Passed to SetupDiEnumDeviceInfo by reference as a class; field order and sizes must stay
-        /// as shown, since cbSize is set to 28 to match this layout.
+        /// as shown, since cbSize is set to the size of this layout (28 bytes in a 32-bit process, 32
+        /// in a 64-bit one, where the reserved pointer-sized field takes 8 bytes).
         /// </summary>
         [StructLayout(LayoutKind.Sequential)]
         private class SP_DEVINFO_DATA
@@ -30,7 +31,7 @@ namespace TaldaZo
             public int cbSize;
             public System.Guid classGuid;
             public Int32 devInst;
-            public ulong reserved;
+            public IntPtr reserved;
         };
 
         /// <summary>
@@ -159,15 +160,21 @@ namespace TaldaZo
                     // is shown; only the first match found is closed.
                     aOsk[0].CloseMainWindow();
                 }
+                foreach (Process p in aOsk) p.Dispose();
 
                 ProcessStartInfo StartInfo = new ProcessStartInfo("osk");
                 StartInfo.WindowStyle = ProcessWindowStyle.Normal;
-                // The keyboard is started by process name, so "osk" must be found on the search
-                // path.
-                Process.Start(StartInfo);
-                // Not reached if Process.Start throws, which would leave the flag set and block
-                // every later call.
-                bWithinDisplayOSK = false;
+                try
+                {
+                    // The keyboard is started by process name, so "osk" must be found on the search
+                    // path.
+                    Process.Start(StartInfo)?.Dispose();
+                }
+                finally
+                {
+                    // Also reset when Process.Start throws, so later calls are not all blocked.
+                    bWithinDisplayOSK = false;
+                }
             }
         }
         public static void CloseOnScreenKeyboard()
@@ -187,6 +194,7 @@ namespace TaldaZo
                     // may still exist when this returns.
                     aOsk[0].CloseMainWindow();
                 }
+                foreach (Process p in aOsk) p.Dispose();
                 // Not reset if the lookup throws, which would leave every later close call
                 // returning at once.
                 bWithinCloseOSK = false;
@@ -331,15 +339,14 @@ namespace TaldaZo
                     {
                         //value 2 is for present instead of 4 that is for all which includes those that are even disabled.                
                         IntPtr DeviceInfoSet = SetupDiGetClassDevs(ref ClassGuidList[i], 0, IntPtr.Zero, DIGCF_PRESENT);
-                        // ToInt32 converts the handle to a 32-bit value before it is compared with
-                        // -1.
-                        if (DeviceInfoSet.ToInt32() != INVALID_HANDLE_VALUE)
+                        // ToInt64 keeps a 64-bit handle whole before it is compared with -1.
+                        if (DeviceInfoSet.ToInt64() != INVALID_HANDLE_VALUE)
                         {
                             SP_DEVINFO_DATA did = new SP_DEVINFO_DATA();
-                            did.cbSize = 28;
+                            did.cbSize = Marshal.SizeOf(typeof(SP_DEVINFO_DATA));
                             did.devInst = 0;     // This is the handle to our device instance, not required at this stage  
                             did.classGuid = System.Guid.Empty;   // GUID not needed at this point  
-                            did.reserved = 0;  // This is reserved data, we don't need it!  
+                            did.reserved = IntPtr.Zero;  // This is reserved data, we don't need it!  
                             // Enumeration stops at the first index the API refuses, which it does
                             // once past the last device.
                             for (uint j = 0; SetupDiEnumDeviceInfo(DeviceInfoSet, j, did) == true; j++)

@@ -37,7 +37,7 @@ namespace TaldaZo
                 public Int32 cbSize;
                 public Guid ClassGuid;
                 public Int32 DevInst;
-                public Int32 Reserved;
+                public IntPtr Reserved;
             } 
         }
 
@@ -80,6 +80,8 @@ namespace TaldaZo
                     }
                 }
             }
+            moc.Dispose();
+            searcher.Dispose();
             return iPort;
         }
 

@@ -7,7 +7,9 @@
  * of the Linux input device list, /proc/bus/input/devices, or of the file that the environment
  * setting TALDAZO_INPUT_DEVICES names. A device there is a keyboard when its handlers include
  * "kbd" and its event bits include key repeat (EV_REP), as real keyboards have and power buttons
- * do not. Any other class has no devices. A device information set is a small positive handle.
+ * do not. Any other class has no devices. As on Windows, a device information set is a pointer to
+ * memory of its own, and SetupDiEnumDeviceInfo refuses a SP_DEVINFO_DATA whose cbSize is not the
+ * size of that structure in this process (32 bytes in a 64-bit one, with its pointer-sized field).
  */
 #include <stdint.h>
 #include <stdio.h>
@@ -17,11 +19,22 @@
 
 typedef struct { uint32_t d1; uint16_t d2, d3; uint8_t d4[8]; } GUID;
 
+typedef struct { uint32_t cbSize; GUID ClassGuid; uint32_t DevInst; uintptr_t Reserved; } SP_DEVINFO_DATA;
+
 static const GUID KEYBOARD = { 0x4D36E96B, 0xE325, 0x11CE, { 0xBF, 0xC1, 0x08, 0x00, 0x2B, 0xE1, 0x03, 0x18 } };
 
+typedef struct { int count; } DeviceSet;
+
 #define MAX_SETS 64
-static int set_used[MAX_SETS];
-static int set_count[MAX_SETS];
+static DeviceSet *sets[MAX_SETS];
+
+static DeviceSet *find_set(intptr_t handle)
+{
+    for (int i = 0; i < MAX_SETS; i++)
+        if (handle && sets[i] == (DeviceSet *)handle)
+            return sets[i];
+    return NULL;
+}
 
 static int count_keyboards(void)
 {
@@ -72,27 +85,35 @@ intptr_t SetupDiGetClassDevs(const GUID *cls, const void *enumerator, void *pare
 {
     (void)enumerator; (void)parent; (void)flags;
     for (int i = 0; i < MAX_SETS; i++) {
-        if (!set_used[i]) {
-            set_used[i] = 1;
-            set_count[i] = cls && memcmp(cls, &KEYBOARD, sizeof KEYBOARD) == 0 ? count_keyboards() : 0;
-            return i + 1;
+        if (!sets[i]) {
+            sets[i] = malloc(sizeof **sets);
+            if (!sets[i])
+                return -1;
+            sets[i]->count = cls && memcmp(cls, &KEYBOARD, sizeof KEYBOARD) == 0 ? count_keyboards() : 0;
+            return (intptr_t)sets[i];
         }
     }
     return -1;
 }
 
-int SetupDiEnumDeviceInfo(intptr_t set, uint32_t index, void *data)
+int SetupDiEnumDeviceInfo(intptr_t handle, uint32_t index, SP_DEVINFO_DATA *data)
 {
-    (void)data;
-    if (set < 1 || set > MAX_SETS || !set_used[set - 1])
+    DeviceSet *set = find_set(handle);
+    if (!set || !data || data->cbSize != sizeof *data || index >= (uint32_t)set->count)
         return 0;
-    return index < (uint32_t)set_count[set - 1];
+    data->ClassGuid = KEYBOARD;
+    data->DevInst = index + 1;
+    return 1;
 }
 
-int SetupDiDestroyDeviceInfoList(intptr_t set)
+int SetupDiDestroyDeviceInfoList(intptr_t handle)
 {
-    if (set < 1 || set > MAX_SETS || !set_used[set - 1])
-        return 0;
-    set_used[set - 1] = 0;
-    return 1;
+    for (int i = 0; i < MAX_SETS; i++) {
+        if (handle && sets[i] == (DeviceSet *)handle) {
+            free(sets[i]);
+            sets[i] = NULL;
+            return 1;
+        }
+    }
+    return 0;
 }

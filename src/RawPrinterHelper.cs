@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Runtime.InteropServices;
+using System.Text;
 using System.Drawing.Printing;
 
 namespace TaldaZo
@@ -173,16 +174,24 @@ namespace TaldaZo
             FileStream fs = new FileStream(szFileName, FileMode.Open);
             // Create a BinaryReader on the file.
             BinaryReader br = new BinaryReader(fs);
-            // Convert.ToInt32 throws for files of 2 GB or more.
-            Byte[] bytes = new Byte[fs.Length];
+            Byte[] bytes;
             bool success = false;
             // Unmanaged pointer.
             IntPtr pUnmanagedBytes = new IntPtr(0);
-            int nLength = Convert.ToInt32(fs.Length);
-            // Read contents of the file into the array.
-            bytes = br.ReadBytes(nLength);
-            // Closing the reader also closes the file stream.
-            br.Close();
+            int nLength;
+            try
+            {
+                // Convert.ToInt32 throws for files of 2 GB or more.
+                bytes = new Byte[fs.Length];
+                nLength = Convert.ToInt32(fs.Length);
+                // Read contents of the file into the array.
+                bytes = br.ReadBytes(nLength);
+            }
+            finally
+            {
+                // Closing the reader also closes the file stream, also when the read throws.
+                br.Close();
+            }
             // Allocate
             pUnmanagedBytes = Marshal.AllocCoTaskMem(nLength);
             // Copy the bits.
@@ -205,8 +214,9 @@ namespace TaldaZo
         {
             IntPtr pBytes;
             Int32 dwCount;
-            // How many characters are in the string?
-            dwCount = szString.Length;
+            // How many bytes the string takes as ANSI text, more than its characters where the
+            // code page has multibyte characters.
+            dwCount = Encoding.Default.GetByteCount(szString);
             // Assume that the printer is expecting ANSI text, and then convert
             // the string to ANSI text.
             pBytes = Marshal.StringToCoTaskMemAnsi(szString);
@@ -217,10 +227,9 @@ namespace TaldaZo
                 szPrinterName = settings.PrinterName;
             }
             // Send the converted ANSI string to the printer.
-            SendBytesToPrinter(szPrinterName, pBytes, dwCount);
+            bool success = SendBytesToPrinter(szPrinterName, pBytes, dwCount);
             Marshal.FreeCoTaskMem(pBytes);
-            // Always returns true, whatever the print call returns.
-            return true;
+            return success;
         }
         #endregion
 

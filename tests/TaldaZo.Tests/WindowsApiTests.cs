@@ -199,11 +199,13 @@ namespace TaldaZo.Tests
             File.WriteAllBytes(file, bytes);
 
             Assert.True(RawPrinterHelper.SendStringToPrinter("Label printer", "^XA^FDHello^FS^XZ\r\n"));
+            Assert.True(RawPrinterHelper.SendStringToPrinter("Label printer", "Grüße"));
             Assert.True(RawPrinterHelper.SendFileToPrinter("Label printer", file));
 
             var documents = Directory.GetFiles(printer);
-            Assert.Equal(2, documents.Length);
+            Assert.Equal(3, documents.Length);
             Assert.Contains(documents, d => File.ReadAllText(d, Encoding.ASCII) == "^XA^FDHello^FS^XZ\r\n");
+            Assert.Contains(documents, d => File.ReadAllBytes(d).SequenceEqual(Encoding.Default.GetBytes("Grüße")));
             Assert.Contains(documents, d => File.ReadAllBytes(d).SequenceEqual(bytes));
         }
 
@@ -215,6 +217,7 @@ namespace TaldaZo.Tests
             try
             {
                 Assert.False(RawPrinterHelper.SendBytesToPrinter("No such printer", data, 4));
+                Assert.False(RawPrinterHelper.SendStringToPrinter("No such printer", "lost"));
             }
             finally
             {

@@ -93,8 +93,9 @@ namespace TaldaZo
         {
             WriteEntry(logName, BuildExceptionMessage(ex), EventLogEntryType.Error);
 
+            // The dialog's Quit button returns Abort.
             if (((Debugger.IsAttached & showPopupToDeveloper) || showPopupToUser) 
-                && new ThreadExceptionDialog(ex).ShowDialog() == DialogResult.OK)
+                && new ThreadExceptionDialog(ex).ShowDialog() == DialogResult.Abort)
                 Application.Exit();
         }
 
@@ -177,7 +178,8 @@ namespace TaldaZo
                 var exceptionData = new XElement("Data");
                 foreach (string key in ex.Data.Keys.OfType<string>())
                 {
-                    exceptionData.Add(new XElement(key, ex.Data[key]));
+                    // A key need not be an XML name (it may hold a space), so it is encoded as one.
+                    exceptionData.Add(new XElement(XmlConvert.EncodeLocalName(key), ex.Data[key]));
                 }
                 exceptionRoot.Add(exceptionData);
             }

@@ -52,11 +52,12 @@ namespace TaldaZo
             {
                 foreach (Font font in m_FontList)
                 {
-                    // Matches on size, style and exact case-sensitive name; if several match, the
-                    // last one in the list wins.
+                    // Matches on size, style and exact case-sensitive name as asked for, which a font
+                    // whose family is missing keeps while its Name is the substitute's; if several
+                    // match, the last one in the list wins.
                     if (font.Size == fontSize &&
                         font.Style == fontStyle &&
-                        font.Name.Equals(fontName))
+                        font.OriginalFontName.Equals(fontName))
                     {
                         retVal = font;
                     }

@@ -66,7 +66,12 @@ namespace TaldaZo
 			{
 				var proxy = plugin as INorleriaPluginProxy;
 				plugin =  proxy.CreateObject();
-				if (plugin !=null) Dictionary[key] = plugin;
+				// The created plug-in takes the proxy's place in the list as well as under its key.
+				if (plugin !=null)
+				{
+					Items[Items.IndexOf(proxy)] = plugin;
+					Dictionary[key] = plugin;
+				}
 			}
 
 			return plugin;

@@ -76,6 +76,9 @@ namespace TaldaZo.Tests
             Assert.Equal(1, proxy.Created);
             Assert.Null(plugins.TryGetValue("Missing"));
             Assert.Null(new Plugins().TryGetValue("Printer"));
+
+            Assert.True(plugins.Remove("Printer"));
+            Assert.Empty(plugins);
         }
     }
 }

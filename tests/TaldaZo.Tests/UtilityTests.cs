@@ -155,6 +155,9 @@ namespace TaldaZo.Tests
                 Assert.NotSame(first, pool.GetFontObject("DejaVu Sans", FontStyle.Regular, 11f));
                 Assert.Equal(11f, first.Size);
                 Assert.True(first.Bold);
+                // A family the machine lacks is drawn with a substitute, and still pooled.
+                Font missing = pool.GetFontObject("No Such Family", FontStyle.Regular, 9f);
+                Assert.Same(missing, pool.GetFontObject("No Such Family", FontStyle.Regular, 9f));
 
                 pool.AlwaysCreateFonts = true;
                 Assert.NotSame(pool.GetFontObject("DejaVu Sans", FontStyle.Bold, 11f), pool.GetFontObject("DejaVu Sans", FontStyle.Bold, 11f));
@@ -187,12 +190,15 @@ namespace TaldaZo.Tests
             string logName = "TaldaZoTest";
             string message = "entry " + Guid.NewGuid();
             CustomEventLog.WriteEntry(logName, message, EventLogEntryType.Warning);
-            CustomEventLog.LogException(logName, new InvalidOperationException("went wrong " + message));
+            var failure = new InvalidOperationException("went wrong " + message);
+            failure.Data["order id"] = 17;
+            CustomEventLog.LogException(logName, failure);
 
             var entries = EventLog.GetEventLogs().SelectMany(l => l.Entries.Cast<EventLogEntry>()).Where(e => e.Source == logName).ToList();
             Assert.Contains(entries, e => e.Message == message && e.EntryType == EventLogEntryType.Warning);
             Assert.Contains(entries, e => e.EntryType == EventLogEntryType.Error
-                && e.Message.Contains("<Name>System.InvalidOperationException</Name>") && e.Message.Contains("went wrong " + message));
+                && e.Message.Contains("<Name>System.InvalidOperationException</Name>") && e.Message.Contains("went wrong " + message)
+                && e.Message.Contains("<order_x0020_id>17</order_x0020_id>"));
             Assert.Contains(EventLog.LogNameFromSourceName(logName, "."), CustomEventLog.LogNames);
         }
 

@@ -43,6 +43,8 @@ namespace TaldaZo
             {
                 MessageBox.Show(text, caption);
             }
+            // The box is closed, so the timer must not find a later box with the same caption.
+            _timeoutTimer.Dispose();
         }
 
         public static void Show(string text, string caption, MessageBoxButtons MsgButton, MessageBoxIcon MsgIcon, int timeout)
@@ -64,8 +66,8 @@ namespace TaldaZo
             IntPtr mbWnd = FindWindow(null, _caption);
             if (mbWnd != IntPtr.Zero)
                 SendMessage(mbWnd, WM_CLOSE, IntPtr.Zero, IntPtr.Zero);
-            // Disposed here on the only path that runs when the timer fires; if the user closes
-            // the box first, the timer still fires and then finds no window to close.
+            // Disposed here too; if the user closed the box first, the constructor has already
+            // disposed the timer and it does not fire.
             _timeoutTimer.Dispose();
         }
     }

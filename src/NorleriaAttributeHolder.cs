@@ -226,9 +226,8 @@ namespace TaldaZo
         /// <returns>true/false</returns>
         public bool Contains(KeyValuePair<string, object> item)
         {
-            // Only the key is compared; a pair with the same key and any value counts as
-            // contained.
-            return m_Attribs.ContainsKey(item.Key);
+            // Both the key and the value must match.
+            return ((ICollection<KeyValuePair<string, object>>)m_Attribs).Contains(item);
         }
 
 

@@ -112,7 +112,7 @@ namespace TaldaZo
 		/// <summary>
 		/// Release the resource and signal any waiting lock requests.
 		/// </summary>
-		/// <returns>true</returns>
+		/// <returns>true, or false when this thread did not hold the resource.</returns>
 		public bool ReleaseResource()
 		{		
 			try
@@ -121,6 +121,7 @@ namespace TaldaZo
 			}
 			catch 
 			{	
+				return false;
 			}
 			return true;
 		}
@@ -140,6 +141,8 @@ namespace TaldaZo
 		{
 			if (m_RequestResource != null)
 				m_RequestResource.Close();
+			if (m_ResourceMutex != null)
+				m_ResourceMutex.Close();
 		}
 
 	}

@@ -28,12 +28,13 @@ typedef struct { int count; } DeviceSet;
 #define MAX_SETS 64
 static DeviceSet *sets[MAX_SETS];
 
-static DeviceSet *find_set(intptr_t handle)
+/* The slot of a set that SetupDiGetClassDevs handed out, or -1. */
+static int find_set(intptr_t handle)
 {
     for (int i = 0; i < MAX_SETS; i++)
         if (handle && sets[i] == (DeviceSet *)handle)
-            return sets[i];
-    return NULL;
+            return i;
+    return -1;
 }
 
 static int count_keyboards(void)
@@ -98,22 +99,16 @@ intptr_t SetupDiGetClassDevs(const GUID *cls, const void *enumerator, void *pare
 
 int SetupDiEnumDeviceInfo(intptr_t handle, uint32_t index, SP_DEVINFO_DATA *data)
 {
-    DeviceSet *set = find_set(handle);
-    if (!set || !data || data->cbSize != sizeof *data || index >= (uint32_t)set->count)
-        return 0;
-    data->ClassGuid = KEYBOARD;
-    data->DevInst = index + 1;
-    return 1;
+    int i = find_set(handle);
+    return i >= 0 && data && data->cbSize == sizeof *data && index < (uint32_t)sets[i]->count;
 }
 
 int SetupDiDestroyDeviceInfoList(intptr_t handle)
 {
-    for (int i = 0; i < MAX_SETS; i++) {
-        if (handle && sets[i] == (DeviceSet *)handle) {
-            free(sets[i]);
-            sets[i] = NULL;
-            return 1;
-        }
-    }
-    return 0;
+    int i = find_set(handle);
+    if (i < 0)
+        return 0;
+    free(sets[i]);
+    sets[i] = NULL;
+    return 1;
 }
